@@ -434,7 +434,7 @@ namespace AAC
 							{
 								if (_skip > 0)
 								{
-									samples = new IntPtr((int)samples + _skip * channels * 2);
+									samples = new IntPtr(samples.ToInt64() + _skip * channels * 2);
 									size -= _skip;
 									_skip = 0;
 								}

@@ -99,6 +99,15 @@ namespace AAC.Tests
 		}
 
 		[Fact]
+		public void StreamedClipPlaysFromAPositionInsideAFrame()
+		{
+			AudioClip clip = Recorder.Decode(_tone.Value.data);
+			float[] samples = Read(clip, 3000);
+			for (int i = 0; i + 1000 <= samples.Length; i += 1000)
+				Assert.InRange(Rms(samples.Skip(i).Take(1000).ToArray()), 0.4 / Math.Sqrt(2) * 0.8, 0.4 / Math.Sqrt(2) * 1.2);
+		}
+
+		[Fact]
 		public void RecordingStopsItselfAtSixtySeconds()
 		{
 			Recording r = Record(-1);
