@@ -60,11 +60,8 @@ namespace UnityEngine
 				if (c == null)
 					continue;
 				Behaviour b = c as Behaviour;
-				if (b != null && b._enabled)
-				{
-					b._enabled = false;
-					c.Call("OnDisable");
-				}
+				if (b != null)
+					b.SetEnabled(false);
 				c.Call("OnDestroy");
 				c.gameObject._components.Remove(c);
 			}
@@ -87,6 +84,14 @@ namespace UnityEngine
 	public class Behaviour : Component
 	{
 		internal bool _enabled; // OnEnable called and OnDisable not yet
+
+		internal void SetEnabled(bool value)
+		{
+			if (_enabled == value)
+				return;
+			_enabled = value;
+			Call(value ? "OnEnable" : "OnDisable");
+		}
 	}
 
 	public class MonoBehaviour : Behaviour
@@ -114,11 +119,8 @@ namespace UnityEngine
 			foreach (Component c in _components.ToArray())
 			{
 				Behaviour b = c as Behaviour;
-				if (b != null && b._enabled != value)
-				{
-					b._enabled = value;
-					c.Call(value ? "OnEnable" : "OnDisable");
-				}
+				if (b != null)
+					b.SetEnabled(value);
 			}
 		}
 
@@ -129,10 +131,7 @@ namespace UnityEngine
 			_components.Add(c);
 			Behaviour b = c as Behaviour;
 			if (b != null && _active)
-			{
-				b._enabled = true;
-				c.Call("OnEnable");
-			}
+				b.SetEnabled(true);
 			return c;
 		}
 	}
