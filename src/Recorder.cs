@@ -552,7 +552,10 @@ namespace AAC
 				byte b;
 				int ret = NeAACDecInit(_hDecoder, _data, (uint)_data.Length, out r, out b);
 				if (ret != 0 || r != kFrequency)
+				{
 					Dispose();
+					return;
+				}
 
 				Array.Resize(ref _fh, n);
 
@@ -603,6 +606,8 @@ namespace AAC
 			_recordingClip = Microphone.Start(_defaultDevice, true, 1, kFrequency);
 			if (_recordingClip == null)
 			{
+				_instance = null;
+				Destroy(this);
 				return Error.StartFailed;
 			}
 			_recChannels = _recordingClip.channels; // 录音的声道数（单双声道）

@@ -147,6 +147,10 @@ namespace AAC.Tests
 			Assert.Equal(Recorder.Error.InactiveContainer, Recorder.Start(container, (s, d) => finished = true));
 			container.SetActive(true);
 
+			Microphone.busy = true;
+			Assert.Equal(Recorder.Error.StartFailed, Recorder.Start(container, (s, d) => finished = true));
+			Microphone.busy = false;
+
 			Assert.Equal(Recorder.Error.OK, Recorder.Start(container, (s, d) => finished = true));
 			Assert.Equal(Recorder.Error.MultipleRecorder, Recorder.Start(new GameObject(), (s, d) => { }));
 			Recorder.End();

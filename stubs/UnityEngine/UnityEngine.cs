@@ -201,6 +201,7 @@ namespace UnityEngine
 	public static class Microphone
 	{
 		public static float[] input;
+		public static bool busy; // the device is held elsewhere: Start fails
 
 		const string kDevice = "Stand-in microphone";
 		static float[] _playing;
@@ -212,7 +213,7 @@ namespace UnityEngine
 
 		public static AudioClip Start(string deviceName, bool loop, int lengthSec, int frequency)
 		{
-			if (input == null || deviceName != kDevice)
+			if (input == null || busy || deviceName != kDevice)
 				return null;
 			_playing = input;
 			_clip = AudioClip.Create(deviceName, lengthSec * frequency, 1, frequency, false, false, null, null);
