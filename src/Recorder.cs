@@ -223,7 +223,7 @@ namespace AAC
 				bool flush = (data == null);
 				int inputCount = flush ? 0 : data.Length;
 				int total = 0;
-				int x = 0;
+				int written = 0;
 				do
 				{
 					if (!flush)
@@ -238,23 +238,23 @@ namespace AAC
 					if (flush || _inputSampleCount == _inputBuffer.Length)
 					{
 						IntPtr ptr = Marshal.UnsafeAddrOfPinnedArrayElement(_inputBuffer, 0);
-						x = faacEncEncode(_hEncoder, ptr, (uint)_inputSampleCount, _outputBuffer, (uint)_outputBuffer.Length);
-						if (x < 0)
+						written = faacEncEncode(_hEncoder, ptr, (uint)_inputSampleCount, _outputBuffer, (uint)_outputBuffer.Length);
+						if (written < 0)
 						{
 							Dispose();
-							return x;
+							return written;
 						}
 
-						if (x > 0)
+						if (written > 0)
 						{
-							total += x;
-							_outputStream.Write(_outputBuffer, 0, x);
+							total += written;
+							_outputStream.Write(_outputBuffer, 0, written);
 						}
 
 						_inputSampleCount = 0;
 					}
 				}
-				while (inputCount > 0 || (flush && x > 0));
+				while (inputCount > 0 || (flush && written > 0));
 
 				return total;
 			}
@@ -403,18 +403,18 @@ namespace AAC
 				int dataSize = data.Length;
 				if (dataSize > 0)
 				{
-					if (_red > 0)
+					if (_remain > 0)
 					{
-						if (_red > dataSize)
+						if (_remain > dataSize)
 						{
-							_red -= dataSize;
-							Array.Copy(_redSamples, data, dataSize);
-							Array.Copy(_redSamples, dataSize, _redSamples, 0, _red);
+							_remain -= dataSize;
+							Array.Copy(_remainSamples, data, dataSize);
+							Array.Copy(_remainSamples, dataSize, _remainSamples, 0, _remain);
 							return;
 						}
-						Array.Copy(_redSamples, data, _red);
-						dataSize -= _red;
-						_red = 0;
+						Array.Copy(_remainSamples, data, _remain);
+						dataSize -= _remain;
+						_remain = 0;
 					}
 
 					while (dataSize > 0)
@@ -439,24 +439,24 @@ namespace AAC
 									_skip = 0;
 								}
 
-								int args = size * channels;
-								short[] pcmbuf = new short[args];
-								Marshal.Copy(samples, pcmbuf, 0, args);
+								int pcmCount = size * channels;
+								short[] pcmbuf = new short[pcmCount];
+								Marshal.Copy(samples, pcmbuf, 0, pcmCount);
 
 								if (size > dataSize)
 								{
-									_red = size - dataSize;
-									if (_redSamples.Length < _red)
-										Array.Resize(ref _redSamples, _red);
+									_remain = size - dataSize;
+									if (_remainSamples.Length < _remain)
+										Array.Resize(ref _remainSamples, _remain);
 									size = dataSize;
-									args = size * channels;
+									pcmCount = size * channels;
 								}
 
 								int k = 0;
 								int i = data.Length - dataSize;
-								while (k < args)
+								while (k < pcmCount)
 								{
-									float v = pcmbuf[k] * _ds;
+									float v = pcmbuf[k] * _scale;
 									data[i] = v > 1f ? 1f : v;
 									k += channels;
 									i++;
@@ -465,8 +465,8 @@ namespace AAC
 								i = 0;
 								while (k < pcmbuf.Length)
 								{
-									float v = pcmbuf[k] * _ds;
-									_redSamples[i] = v > 1f ? 1f : v;
+									float v = pcmbuf[k] * _scale;
+									_remainSamples[i] = v > 1f ? 1f : v;
 									k += channels;
 									i++;
 								}
@@ -499,7 +499,7 @@ namespace AAC
 					_skip = position - index * FRAME_LEN;
 				}
 
-				_red = 0;
+				_remain = 0;
 			}
 
 			#endregion
@@ -517,11 +517,11 @@ namespace AAC
 				_fh = new int[32];
 
 				_ac = null;
-				_ds = Mathf.Clamp(volScale, 1f, 10f) / kEncodeFactor;
+				_scale = Mathf.Clamp(volScale, 1f, 10f) / kEncodeFactor;
 				_offset = 0;		// 轉換後讀取的位置
 				_skip = 0;			// 轉換後需要偏移的位置
-				_redSamples = new float[0]; // 錄音讀取剩餘量
-				_red = 0;			// 音頻片斷解碼後需要拆分時，剩餘量的存放位置
+				_remainSamples = new float[0]; // 錄音讀取剩餘量
+				_remain = 0;		// 音頻片斷解碼後需要拆分時，剩餘量的存放位置
 
 				// 每一個畫格會有一個 ADTS 表頭，記錄每個畫格的起始位置
 				while (i + 7 < data.Length)
@@ -548,10 +548,10 @@ namespace AAC
 				conf.dontUpSampleImplicitSBR = 1;
 				Marshal.StructureToPtr(conf, ptrConf, false);
 				NeAACDecSetConfiguration(_hDecoder, ptrConf);
-				uint r;
-				byte b;
-				int ret = NeAACDecInit(_hDecoder, _data, (uint)_data.Length, out r, out b);
-				if (ret != 0 || r != kFrequency)
+				uint sampleRate;
+				byte channels;
+				int ret = NeAACDecInit(_hDecoder, _data, (uint)_data.Length, out sampleRate, out channels);
+				if (ret != 0 || sampleRate != kFrequency)
 				{
 					Dispose();
 					return;
@@ -588,11 +588,11 @@ namespace AAC
 			private byte[] _data;
 			private int[] _fh;
 			private AudioClip _ac;
-			private float _ds; // 播放時的音量控制
+			private float _scale; // 播放時的音量控制
 			private int _offset;
 			private int _skip;
-			private float[] _redSamples;
-			private int _red;
+			private float[] _remainSamples;
+			private int _remain;
 			private const int FRAME_LEN = 1024; // 每幀 AAC 的取樣數
 		}
 
