@@ -528,7 +528,7 @@ namespace AAC
 				{
 					if (data[i] != 0xff || (data[i + 1] >> 4) != 0xf)
 						return;
-					int len = ((data[i + 3] & 3) << 11) | (int)(data[i + 4] << 3) | (data[i + 5] >> 5);
+					int len = ((data[i + 3] & 3) << 11) | (data[i + 4] << 3) | (data[i + 5] >> 5);
 					if (len < 7 || i + len > data.Length)
 						return;
 					if (n >= _fh.Length)
@@ -747,9 +747,8 @@ namespace AAC
 				if (_cb_update != null)
 				{
 					float max = 0;
-					foreach (float element in raw)
+					foreach (float f in raw)
 					{
-						float f = element;
 						if (max < f)
 							max = f;
 					}
