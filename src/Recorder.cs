@@ -37,7 +37,7 @@ namespace AAC
 		// volScale 的比例限定在 1.0 ~ 10.0 之間
 		public static AudioClip Decode(byte[] data, float volScale = 1f, bool is3D = false)
 		{
-			Decoder dec = new Decoder(data, is3D, kFrequency * 2, volScale);
+			Decoder dec = new Decoder(data, is3D, (int)(kFrequency * kMinStreamLength), volScale);
 			return dec.OutputData;
 		}
 
@@ -182,7 +182,7 @@ namespace AAC
 
 				uint inputSamples;
 				uint maxOutputBytes;
-				_hEncoder = faacEncOpen(sampleRate, 1, out inputSamples, out maxOutputBytes);
+				_hEncoder = faacEncOpen(sampleRate, kMaxChannels, out inputSamples, out maxOutputBytes);
 				if (_hEncoder == IntPtr.Zero)
 					throw new Exception("faacEncOpen failed");
 
